@@ -1,0 +1,66 @@
+#region Using Directives
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+
+#endregion
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarActivityFetcher
+        : IActivityFetcher
+    {
+        #region Main
+
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials,
+            Office365CalendarService office365CalenderService,
+            IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            m_timelineEntityFactory = timelineEntityFactory;
+            m_credentials = credentials;
+            m_calendarService = office365CalenderService;
+            m_ipe = iIpe;
+            m_globalAppSettings = globalAppSettings;
+        }
+
+        #endregion
+
+        #region Fields
+
+        private readonly ITimelineEntityFactory m_timelineEntityFactory;
+        private readonly Office365Credentials m_credentials;
+        private readonly Office365CalendarService m_calendarService;
+        private readonly IPE m_ipe;
+        private readonly GlobalAppSettings m_globalAppSettings;
+
+        #endregion
+
+        #region IActivityFetcher Members
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
+        {
+            Func<Group> groupCreator = () => m_timelineEntityFactory.Create<Group>(timeline);
+            Func<Activity> activityCreator = () => m_timelineEntityFactory.Create<Activity>(timeline);
+
+            var accessToken = m_credentials.GetAccessToken();
+
+            foreach (var activity in m_calendarService
+                .GetCalendarItems(accessToken, startDate, endDate)
+                .Select(calendarItem => calendarItem.CreateOrUpdate(activityCreator, groupCreator, false)
+                ).OrderByDescending(a => a.EndTime))
+            {
+                yield return activity;
+            }
+        }
+
+        #endregion
+    }
+}

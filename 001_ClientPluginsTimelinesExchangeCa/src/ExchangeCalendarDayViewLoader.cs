@@ -1,0 +1,83 @@
+#region Using Directives
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+
+#endregion
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarDayViewLoader
+        : IDayViewLoader
+    {
+        #region Main
+
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
+            Office365Credentials credentials,
+                                             Office365CalendarService office365CalenderService,
+                                             IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            m_timelineEntityFactory = timelineEntityFactory;
+            m_credentials = credentials;
+            m_calendarService = office365CalenderService;
+            m_ipe = iIpe;
+            m_globalAppSettings = globalAppSettings;
+        }
+        private readonly ITimelineEntityFactory m_timelineEntityFactory;
+        private readonly Office365Credentials m_credentials;
+        private readonly Office365CalendarService m_calendarService;
+        private readonly IPE m_ipe;
+        private readonly GlobalAppSettings m_globalAppSettings;
+
+        #endregion
+
+        #region IDayViewLoader Members
+
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime,
+            Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            Action workAction = delegate
+                {
+                    try
+                    {
+                        var results = new Dictionary<Timeline, DayViewLoadResult>();
+                        foreach (var timeline in timelinesWithTimestamps.Keys)
+                        {
+                            Func<Group> groupCreator = () => m_timelineEntityFactory.Create<Group>(timeline);
+                            Func<Activity> activityCreator = () => m_timelineEntityFactory.Create<Activity>(timeline);
+
+                            var accessToken = m_credentials.GetAccessToken();
+
+                            var activities = m_calendarService
+                                .GetCalendarItems(accessToken, fromLocalTime, toLocalTime)
+                                .Select(calendarItem => calendarItem.CreateOrUpdate(activityCreator, groupCreator, false))
+                                .ToArray();
+
+                            results[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
+                        }
+
+                        onLoadComplete(results, null);
+                    }
+                    catch (Exception ex)
+                    {
+                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(t => t, t => (DayViewLoadResult)null), ex);
+                    }
+                };
+
+            // Run work action
+            ThreadHelper.QueueUserWorkItem(workAction);
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,54 @@
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Charting;
+using Finkit.ManicTime.Common.Symbols;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Additions;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarActivityFetcher : IActivityFetcher
+{
+    private readonly ITimelineEntityFactory _timelineEntityFactory;
+    private readonly GoogleCalendarImporter _googleCalendarImporter;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarActivityFetcher(
+        ITimelineEntityFactory timelineEntityFactory,
+        GoogleCalendarImporter googleCalendarImporter,
+        GlobalAppSettings globalAppSettings)
+    {
+        _timelineEntityFactory = timelineEntityFactory;
+        _googleCalendarImporter = googleCalendarImporter;
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
+    {
+        var dayStartShift = _globalAppSettings.GetSnapshot()
+            .GetDayStartShiftAsTimeSpan();
+
+        for (var date = endDate; date >= startDate; date--)
+        {
+            var events = _googleCalendarImporter.GetEvents(
+                ((GoogleCalendarTimeline)timeline).TimelineKey,
+                () => _timelineEntityFactory.Create<Group>(timeline),
+                () => _timelineEntityFactory.Create<Activity>(timeline),
+                ((GoogleCalendarTimeline)timeline).CalendarsToShow,
+                date.AsStartDateTime(dayStartShift), (date + 1).AsStartDateTime(dayStartShift));
+
+            foreach(var ev in events.OrderByDescending(a => a.EndTime))
+            {
+                yield return ev;
+            }
+        }
+    }
+}

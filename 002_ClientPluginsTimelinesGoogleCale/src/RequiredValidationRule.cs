@@ -1,0 +1,23 @@
+using System.Globalization;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class RequiredValidationRule : ValidationRule
+{
+    public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+    {
+        var validationResult = new ValidationResult(true, null);
+        if (value == null)
+        {
+            value = string.Empty;
+        }
+
+        if (value.ToString().Length <= 0)
+        {
+            validationResult = new ValidationResult(false, "Client Secrets Path is required");
+        }
+
+        return validationResult;
+    }
+}

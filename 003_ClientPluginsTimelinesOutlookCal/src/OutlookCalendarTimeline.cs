@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarTimeline : Timeline
+    {
+        public List<OutlookCalendar> OutlookCalendars
+        {
+            get => GetPropertyValueOrDefault<List<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar>>("OutlookCalendars")
+                   ?? (OutlookCalendars = new List<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar>());
+            set => Properties["OutlookCalendars"] = value;
+        }
+
+        public bool UseCategories
+        {
+            get => GetPropertyValueOrDefault<bool?>("UseCategories")
+                   ?? (UseCategories = false);
+            set => Properties[nameof(UseCategories)] = value;
+        }
+
+        public OutlookCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName,
+                                       Func<Timeline, string> getDefaultDisplayName)
+            : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
+        {
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using Finkit.ManicTime.Shared.Plugins;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using Plugins.MsProject;
+
+namespace Plugins.Visio
+{
+	/// <summary>
+	/// Registration of the extension to DI.
+	/// </summary>
+	[Plugin]
+	public class PluginRegistrator
+	{
+		public PluginRegistrator(IServiceRegistry serviceRegistry)
+		{
+			serviceRegistry.RegisterInstance<IDocumentRetreiver>(new MsProjectRetriever());
+		}
+	}
+}

@@ -34,8 +34,12 @@ void Run(string line)
             case "doc" when words.Length == 4:
                 Doc(words[1], int.Parse(words[2]), words[3]);
                 break;
+            case "set" when words.Length >= 3:
+                host.Settings.Set(words[1], string.Join(" ", words[2..]));
+                Console.WriteLine($"{words[1]} = {string.Join(" ", words[2..])}");
+                break;
             default:
-                Console.WriteLine("usage: doc <process> <pid> <window title>");
+                Console.WriteLine("usage: doc <process> <pid> <window title> | set <key> <value>");
                 break;
         }
     }

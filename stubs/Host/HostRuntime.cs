@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -28,7 +29,11 @@ namespace HostStandIn
         {
             DataDir = dataDir;
             Directory.CreateDirectory(dataDir);
+            Settings = new GlobalAppSettings(dataDir);
+            Container.RegisterInstance(Settings);
         }
+
+        public GlobalAppSettings Settings { get; }
 
         public IReadOnlyList<object> Plugins => plugins;
 

@@ -91,3 +91,26 @@ namespace Finkit.ManicTime.Shared.Helpers
         }
     }
 }
+
+namespace Finkit.ManicTime.Shared.Helpers
+{
+    public static class IOHelper
+    {
+        /// <summary>Runs an I/O action, trying again a few times while the file is in use.</summary>
+        public static void PerformIOActionWithRetry(Action action)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    action();
+                    return;
+                }
+                catch (System.IO.IOException) when (attempt < 5)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}

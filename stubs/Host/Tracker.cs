@@ -133,3 +133,41 @@ namespace HostStandIn
         }
     }
 }
+
+namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
+{
+    public static class DocumentTypeHelper
+    {
+        public const string WindowsFile = "file";
+    }
+
+    /// <summary>A document kept for a window: current for a minute, for the same process and window title.</summary>
+    public class DocumentCache
+    {
+        private static readonly TimeSpan MaxAge = TimeSpan.FromMinutes(1);
+        private readonly ApplicationInfo application;
+        private readonly DateTime createdUtc = DateTime.UtcNow;
+
+        public DocumentCache(ApplicationInfo application, DocumentInfo document, DocumentCacheOption option)
+        {
+            this.application = application;
+            Document = document;
+            Option = option;
+        }
+
+        public DocumentInfo Document { get; }
+        public DocumentCacheOption Option { get; }
+
+        public bool IsUpToDate()
+        {
+            return DateTime.UtcNow - createdUtc < MaxAge;
+        }
+
+        public bool IsMatch(ApplicationInfo other)
+        {
+            return string.Equals(application.ProcessName, other.ProcessName, StringComparison.OrdinalIgnoreCase)
+                   && application.ProcessId == other.ProcessId
+                   && application.WindowTitle == other.WindowTitle;
+        }
+    }
+}

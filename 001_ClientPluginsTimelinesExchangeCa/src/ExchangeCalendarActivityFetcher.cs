@@ -10,6 +10,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
 
 #endregion
 
@@ -50,14 +51,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Group> groupCreator = () => m_timelineEntityFactory.Create<Group>(timeline);
             Func<Activity> activityCreator = () => m_timelineEntityFactory.Create<Activity>(timeline);
 
-            var accessToken = m_credentials.GetAccessToken();
+            var dayStartShift = m_globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
 
-            foreach (var activity in m_calendarService
-                .GetCalendarItems(accessToken, startDate, endDate)
-                .Select(calendarItem => calendarItem.CreateOrUpdate(activityCreator, groupCreator, false)
-                ).OrderByDescending(a => a.EndTime))
+            for (var date = endDate; date >= startDate; date--)
             {
-                yield return activity;
+                foreach (var activity in ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, groupCreator, activityCreator,
+                    date.AsStartDateTime(dayStartShift), (date + 1).AsStartDateTime(dayStartShift), m_calendarService, m_ipe.Decrypt, dayStartShift
+                ).OrderByDescending(a => a.EndTime))
+                {
+                    yield return activity;
+                }
             }
         }
 

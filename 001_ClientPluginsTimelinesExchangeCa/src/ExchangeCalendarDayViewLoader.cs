@@ -11,6 +11,7 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Shared.Helpers;
 
 #endregion
@@ -56,12 +57,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                             Func<Group> groupCreator = () => m_timelineEntityFactory.Create<Group>(timeline);
                             Func<Activity> activityCreator = () => m_timelineEntityFactory.Create<Activity>(timeline);
 
-                            var accessToken = m_credentials.GetAccessToken();
-
-                            var activities = m_calendarService
-                                .GetCalendarItems(accessToken, fromLocalTime, toLocalTime)
-                                .Select(calendarItem => calendarItem.CreateOrUpdate(activityCreator, groupCreator, false))
-                                .ToArray();
+                            var activities = ExchangeCalendarImporter.GetEvents((ExchangeCalendarTimeline)timeline, groupCreator, activityCreator,
+                                fromLocalTime, toLocalTime, m_calendarService, m_ipe.Decrypt, m_globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan());
 
                             results[timeline] = new DayViewLoadResult(activities, new Folder[0], null);
                         }

@@ -1,11 +1,8 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
-using ClientServerCommon.Builders;
-using ClientServerCommon.Views.DayView;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Frontend.WizardPages;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;

@@ -47,7 +47,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				httpClient.DefaultRequestHeaders.Authorization = authorization;
 				httpClient.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"UTC\""); // return dates in UTC
 
-				var response = await httpClient.GetAsync($"https://graph.microsoft.com/v1.0/me/calendarview?StartDateTime={from:O}&EndDateTime={to:O}&$filter=isCancelled ne true and isAllDay ne true and showAs ne 'oof'&$select=id, webLink, start, end, showAs, location, organizer, isOnlineMeeting, onlineMeetingUrl&$orderby=start/dateTime").ConfigureAwait(false);
+				var graphUrl = Environment.GetEnvironmentVariable("GRAPH_URL") ?? "https://graph.microsoft.com";
+				var response = await httpClient.GetAsync($"{graphUrl}/v1.0/me/calendarview?StartDateTime={from:O}&EndDateTime={to:O}&$filter=isCancelled ne true and isAllDay ne true and showAs ne 'oof'&$select=id, subject, categories, isAllDay, webLink, start, end, showAs, location, organizer, isOnlineMeeting, onlineMeetingUrl&$orderby=start/dateTime").ConfigureAwait(false);
 
 				string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
@@ -75,7 +76,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				else
 				{
 					//	Refresh the current token
-					await auth.RefreshTokenSilentlyAsync(useSilentMode: false).ConfigureAwait(false);
+					await auth.RefreshTokenSilentlyAsync(shouldAuthenticate: false).ConfigureAwait(false);
 				}
 
 				//	Update the timeline token
@@ -86,13 +87,18 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
 		void UpdateTimelineToken(ExchangeCalendarTimeline timeline)
 		{
+			CopyCredentialsTo(timeline);
+
+			var savedTimeline = timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
+			timeline.Timestamp = savedTimeline.Timestamp;
+		}
+
+		internal void CopyCredentialsTo(ExchangeCalendarTimeline timeline)
+		{
 			timeline.AccessToken = creds.AccessToken;
 			timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(creds.ValidUntilUtc);
 			timeline.SerializedTokenCache = creds.SerializedTokenCache.Select(x => (int)x).ToArray();
 			timeline.SerializedTokenCacheFormat = creds.SerializedTokenCacheFormat;
-
-			var savedTimeline = timelinesMessageClient.SaveTimeline(timeline, CancellationToken.None).Result;
-			timeline.Timestamp = savedTimeline.Timestamp;
 		}
 	}
 }

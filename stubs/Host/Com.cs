@@ -15,23 +15,11 @@ namespace Finkit.ManicTime.Common.Win32.COM
         public static object GetActiveObject(string progId)
         {
             var type = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(LoadableTypes)
+                .SelectMany(HostStandIn.HostRuntime.LoadableTypes)
                 .FirstOrDefault(t => string.Equals(t.GetCustomAttribute<ProgIdAttribute>()?.Value, progId, StringComparison.OrdinalIgnoreCase));
             if (type == null)
                 throw new COMException($"Operation unavailable: {progId} is not running.", MK_E_UNAVAILABLE);
             return Activator.CreateInstance(type);
-        }
-
-        private static Type[] LoadableTypes(Assembly assembly)
-        {
-            try
-            {
-                return assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                return e.Types.Where(t => t != null).ToArray();
-            }
         }
     }
 

@@ -4,7 +4,18 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
@@ -16,6 +27,7 @@ namespace HostStandIn
         /// <summary>The assemblies of the parts, as the host finds them in its plug-in folder.</summary>
         public static readonly string[] PartAssemblyNames =
         {
+            "ClientPlugins.Timelines.ExchangeCalendar",
             "Plugins.Acrobat", "Plugins.AutoCAD", "Plugins.CustomTitle", "Plugins.AutoDeskInventor",
             "Plugins", "Plugins.Socket", "Plugins.Visio"
         };
@@ -31,7 +43,16 @@ namespace HostStandIn
             Directory.CreateDirectory(dataDir);
             Settings = new GlobalAppSettings(dataDir);
             Container.RegisterInstance(Settings);
+            Container.RegisterInstance<ITimelineTypeRegistry>(Timelines);
+            Container.RegisterInstance<ISourceTypeRegistry>(Timelines);
+            Container.RegisterInstance<ITimelineFactory>(Timelines);
+            Container.RegisterInstance<ITimelineEntityFactory>(Timelines);
+            Container.RegisterInstance<ITranslator>(Translation.Current);
+            Container.RegisterInstance(new TimelinesMessageClient());
+            Container.RegisterInstance<IPE>(new PlainPasswords());
         }
+
+        public TimelineRegistries Timelines { get; } = new TimelineRegistries();
 
         public GlobalAppSettings Settings { get; }
 
@@ -52,7 +73,7 @@ namespace HostStandIn
                     ApplicationLog.WriteError(e);
                     continue;
                 }
-                foreach (var type in assembly.GetExportedTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                foreach (var type in LoadableTypes(assembly).Where(t => t.IsPublic && t.GetCustomAttribute<PluginAttribute>() != null))
                 {
                     var context = new PluginContext
                     {
@@ -73,9 +94,54 @@ namespace HostStandIn
             }
         }
 
+        /// <summary>The types of an assembly that load here (those built on WPF types do not).</summary>
+        public static Type[] LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null).ToArray();
+            }
+        }
+
         public DocumentTracker CreateDocumentTracker()
         {
             return new DocumentTracker(Container.GetAllInstances<IDocumentRetreiver>(), Container.GetAllInstances<IApplicationStatusProvider>());
+        }
+
+        /// <summary>The host's day view: a timeline's activities from the day view loader of its source type.</summary>
+        public Activity[] LoadDay(Timeline timeline, DateTime day)
+        {
+            var shift = Settings.GetSnapshot().GetDayStartShiftAsTimeSpan();
+            int date = DateTimeHelper.FromUnshiftedDateTime(day);
+            var loaded = new TaskCompletionSource<Activity[]>();
+            Timelines.DayViewLoaders[timeline.SourceTypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = null },
+                date.AsStartDateTime(shift), (date + 1).AsStartDateTime(shift), (results, error) =>
+                {
+                    if (error != null)
+                        loaded.TrySetException(error);
+                    else
+                        loaded.TrySetResult(results[timeline].Activities);
+                });
+            return loaded.Task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>The host's activity search: a timeline's activities from the activity fetcher of its source type.</summary>
+        public Activity[] Fetch(Timeline timeline, DateTime from, DateTime to)
+        {
+            return Timelines.ActivityFetchers[timeline.SourceTypeName]
+                .Enumerate(timeline, DateTimeHelper.FromUnshiftedDateTime(from), DateTimeHelper.FromUnshiftedDateTime(to), null, false)
+                .ToArray();
+        }
+
+        /// <summary>The host's password protection: the stand-in keeps passwords as they are.</summary>
+        private class PlainPasswords : IPE
+        {
+            public string Encrypt(string plain) => plain;
+            public string Decrypt(string protectedText) => protectedText;
         }
 
         public void Dispose()

@@ -12,7 +12,6 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Data.ActivityHandlers;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
 
@@ -194,7 +193,24 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
                 ConnectionStatusVisible = true;
                 return false;
             }
+            SaveTimeline();
             return true;
         });
+    }
+
+    private void SaveTimeline() {
+        var timeline = (ExchangeCalendarTimeline)(State.EditedTimeline
+            ?? _timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName));
+        timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+        timeline.SourceAddress = "";
+        timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Exchange_Calendar_Timeline"] : Title;
+        timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
+        timeline.Color = GetTimelineColor();
+        _office365CalenderService.CopyCredentialsTo(timeline);
+
+        if (State.EditedTimeline == null)
+            State.AddTimeline(timeline);
+        else
+            State.UpdateTimeline(timeline);
     }
 }

@@ -122,9 +122,10 @@ namespace CalendarServer
             return JsonConvert.DeserializeObject<CalendarEventEntry[]>(File.ReadAllText(eventsFile), settings);
         }
 
+        /// <summary>A time; a '+' of its offset that came unescaped in a query reads as a space.</summary>
         private static DateTimeOffset ParseTime(string value)
         {
-            return DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
+            return DateTimeOffset.Parse(value.Replace(' ', '+'), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal);
         }
 
         private IEnumerable<CalendarEventEntry> EventsIn(DateTimeOffset from, DateTimeOffset to)

@@ -30,6 +30,7 @@ namespace Tests
             Server = new CalendarServer.CalendarServer(EventsFile, port, "alice:secret");
             Environment.SetEnvironmentVariable("GRAPH_URL", Server.Url);
             Environment.SetEnvironmentVariable("EWS_URL", Server.Url + "/EWS/Exchange.asmx");
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", Server.Url + "/calendar/v3/");
             Environment.SetEnvironmentVariable("CALENDAR_EVENTS", EventsFile);
             Host = new HostFixture();
         }

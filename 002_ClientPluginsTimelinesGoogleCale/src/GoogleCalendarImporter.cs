@@ -43,7 +43,7 @@ public class GoogleCalendarImporter
 					if (a.IsAllDay)
 					{
 						return DateTimeHelper.FromUnshiftedDateTime(a.StartTime) >= from.AsStartDate(dayStartShift) &&
-						       DateTimeHelper.FromUnshiftedDateTime(a.EndTime) < to.AsStartDate(dayStartShift);
+						       DateTimeHelper.FromUnshiftedDateTime(a.EndTime) <= to.AsStartDate(dayStartShift);
 					}
 					return true;
 				})

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using Finkit.ManicTime.Common.ExceptionHandling;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Serialization;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

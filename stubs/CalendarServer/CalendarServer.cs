@@ -108,7 +108,58 @@ namespace CalendarServer
                     ? (200, "text/xml", EwsFindItem(request))
                     : Unauthorized();
             }
-            return (404, "application/json", "{\"error\":{\"message\":\"not found\"}}");
+            if (path.Contains("/users/me/calendarList") || (path.Contains("/calendars/") && path.EndsWith("/events")))
+            {
+                if (!authorization.StartsWith("Bearer ") || authorization.Length == "Bearer ".Length)
+                    return Unauthorized();
+                var answer = GoogleCalendar(request, path);
+                return answer != null ? (200, "application/json", answer) : NotFound();
+            }
+            return NotFound();
+        }
+
+        private static (int, string, string) NotFound()
+        {
+            return (404, "application/json", "{\"error\":{\"code\":404,\"message\":\"Not Found\"}}");
+        }
+
+        /// <summary>Google calendarList (one calendar per calendar of the file) and events (time window); null when the calendar is unknown.</summary>
+        private string GoogleCalendar(HttpListenerRequest request, string path)
+        {
+            var events = LoadEvents();
+            var calendars = events.Select(e => e.Calendar).Distinct().ToList();
+            JObject Entry(string id) => new JObject
+            {
+                ["id"] = id,
+                ["summary"] = id,
+                ["backgroundColor"] = new[] { "#4285f4", "#0b8043", "#f4511e", "#8e24aa" }[calendars.IndexOf(id) % 4]
+            };
+            var segments = path.Split('/').Select(Uri.UnescapeDataString).ToArray();
+            if (path.EndsWith("/users/me/calendarList"))
+                return new JObject { ["items"] = new JArray(calendars.Select(Entry)) }.ToString();
+            var calendarId = segments[segments.Length - (path.EndsWith("/events") ? 2 : 1)];
+            if (!calendars.Contains(calendarId))
+                return null;
+            if (!path.EndsWith("/events"))
+                return Entry(calendarId).ToString();
+            var items = EventsIn(ParseTime(request.QueryString["timeMin"]), ParseTime(request.QueryString["timeMax"]))
+                .Where(e => e.Calendar == calendarId)
+                .Select(e => new JObject
+                {
+                    ["id"] = e.Id,
+                    ["summary"] = e.Subject,
+                    ["location"] = e.Location,
+                    ["start"] = GoogleTime(e.Start, e.IsAllDay),
+                    ["end"] = GoogleTime(e.End, e.IsAllDay)
+                });
+            return new JObject { ["items"] = new JArray(items) }.ToString();
+        }
+
+        private static JObject GoogleTime(DateTimeOffset time, bool isAllDay)
+        {
+            return isAllDay
+                ? new JObject { ["date"] = time.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) }
+                : new JObject { ["dateTime"] = time.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture) };
         }
 
         private static (int, string, string) Unauthorized()

@@ -28,6 +28,7 @@ namespace HostStandIn
         public static readonly string[] PartAssemblyNames =
         {
             "ClientPlugins.Timelines.ExchangeCalendar",
+            "ClientPlugins.Timelines.GoogleCalendar",
             "Plugins.Acrobat", "Plugins.AutoCAD", "Plugins.CustomTitle", "Plugins.AutoDeskInventor",
             "Plugins", "Plugins.Socket", "Plugins.Visio"
         };

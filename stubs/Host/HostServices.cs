@@ -26,6 +26,12 @@ namespace Finkit.ManicTime.Common
         public const string HelpAddOutlookTimeline = "help/add-outlook-timeline";
     }
 
+    /// <summary>The host's table of numbers: the stand-in answers the index itself.</summary>
+    public static class DataTables
+    {
+        public static int GetInt32(int index) => index;
+    }
+
     public static class GuidBasedLocalizationIds
     {
         public const string PluginResources = "PluginResources";
@@ -135,6 +141,25 @@ namespace Finkit.ManicTime.Shared.Helpers
         public static int RgbValuesToColor(int red, int green, int blue)
         {
             return (red << 16) | (green << 8) | blue;
+        }
+    }
+
+    public static class EnumerableHelper
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
+        }
+    }
+
+    public static class ViewHelper
+    {
+        /// <summary>Shows an error to the user: the stand-in logs it.</summary>
+        public static void ShowError(object windowHost, Exception error)
+        {
+            if (error != null)
+                Logging.ApplicationLog.WriteError(error);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls.Primitives;
-using Finkit.ManicTime.Client.Application.MainProcess;
 using Finkit.ManicTime.Client.Main.Views;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;

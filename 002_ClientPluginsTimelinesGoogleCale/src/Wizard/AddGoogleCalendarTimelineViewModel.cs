@@ -8,7 +8,6 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.Plugins;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
@@ -239,9 +238,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 {
                     return false;
                 }
-                googleCalendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create("Finkit.ManicTime.Google.Timelines.Calendar", string.Empty);
+                googleCalendarTimeline = (GoogleCalendarTimeline)this.timelineFactory.Create(GoogleCalendarLoaderPlugin.TimelineTypeName, string.Empty);
                 googleCalendarTimeline.TimelineKey = key;
-                googleCalendarTimeline.SourceTypeName = "Finkit.ManicTime.Google.Timelines.Calendar";
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarLoaderPlugin.SourceTypeName;
                 googleCalendarTimeline.SourceAddress = "";
             }
             googleCalendarTimeline.DisplayName = string.IsNullOrEmpty(this.Title) ? Translation.Current["Google.Calendar"] : this.Title;

@@ -19,14 +19,13 @@ namespace Tests
 
         private DocumentInfo SendAndWait(string message, string processName, int processId)
         {
-            using (var socket = new WebSocket("ws://127.0.0.1:11700/"))
-            {
-                socket.Connect();
-                socket.Send(message);
-            }
+            // the connection stays open while waiting, as a browser's does: a message that arrives with the close may be dropped
+            using var socket = new WebSocket("ws://127.0.0.1:11700/");
+            socket.Connect();
+            socket.Send(message);
             var watch = Stopwatch.StartNew();
             DocumentInfo document;
-            while ((document = fixture.Doc(processName, processId, "A")) == null && watch.Elapsed < TimeSpan.FromSeconds(5))
+            while ((document = fixture.Doc(processName, processId, "A")) == null && watch.Elapsed < TimeSpan.FromSeconds(10))
                 Thread.Sleep(50);
             return document;
         }

@@ -1,6 +1,5 @@
 using Finkit.ManicTime.Client;
 using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.UI;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;

@@ -29,9 +29,13 @@ namespace HostStandIn
         {
             "ClientPlugins.Timelines.ExchangeCalendar",
             "ClientPlugins.Timelines.GoogleCalendar",
+            "ClientPlugins.Timelines.OutlookCalendar",
             "Plugins.Acrobat", "Plugins.AutoCAD", "Plugins.CustomTitle", "Plugins.AutoDeskInventor",
             "Plugins", "Plugins.Socket", "Plugins.Visio"
         };
+
+        /// <summary>The stand-in applications that run beside the host (see MarshalEx).</summary>
+        public static readonly string[] StandInApplicationNames = { "Outlook.StandIn" };
 
         private readonly List<object> plugins = new List<object>();
 
@@ -62,6 +66,17 @@ namespace HostStandIn
         /// <summary>Builds every public [Plugin] class of the parts through the container, each with its own context.</summary>
         public void LoadParts(IEnumerable<string> assemblyNames = null)
         {
+            foreach (var name in StandInApplicationNames)
+            {
+                try
+                {
+                    Assembly.Load(new AssemblyName(name));
+                }
+                catch (Exception e)
+                {
+                    ApplicationLog.WriteError(e);
+                }
+            }
             foreach (var name in assemblyNames ?? PartAssemblyNames)
             {
                 Assembly assembly;

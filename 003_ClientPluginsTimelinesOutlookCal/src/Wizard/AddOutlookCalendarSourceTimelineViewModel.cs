@@ -232,8 +232,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 			OutlookCalendarTimeline timeline;
 			if (this.State.EditedTimeline == null)
 			{
-				timeline = (OutlookCalendarTimeline)this.timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-				timeline.SourceTypeName = "OutlookCalendar";
+				timeline = (OutlookCalendarTimeline)this.timelineFactory.Create(OutlookCalendarLoaderPlugin.TimelineTypeName, OutlookCalendarLoaderPlugin.SourceTypeName);
+				timeline.SourceTypeName = OutlookCalendarLoaderPlugin.SourceTypeName;
 			}
 			else
 			{

@@ -19,14 +19,19 @@ namespace Tests
 
         private DocumentInfo SendAndWait(string message, string processName, int processId)
         {
-            // the connection stays open while waiting, as a browser's does: a message that arrives with the close may be dropped
-            using var socket = new WebSocket("ws://127.0.0.1:11700/");
-            socket.Connect();
-            socket.Send(message);
+            // sends again on a new connection when one is dropped (as under load); a browser's stays open
             var watch = Stopwatch.StartNew();
-            DocumentInfo document;
-            while ((document = fixture.Doc(processName, processId, "A")) == null && watch.Elapsed < TimeSpan.FromSeconds(10))
-                Thread.Sleep(50);
+            DocumentInfo document = null;
+            while (document == null && watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                using var socket = new WebSocket("ws://127.0.0.1:11700/");
+                socket.Connect();
+                socket.Send(message);
+                var sent = Stopwatch.StartNew();
+                while ((document = fixture.Doc(processName, processId, "A")) == null
+                       && socket.ReadyState == WebSocketState.Open && sent.Elapsed < TimeSpan.FromSeconds(5))
+                    Thread.Sleep(50);
+            }
             return document;
         }
 

@@ -67,28 +67,12 @@ namespace HostStandIn
         public void LoadParts(IEnumerable<string> assemblyNames = null)
         {
             foreach (var name in StandInApplicationNames)
-            {
-                try
-                {
-                    Assembly.Load(new AssemblyName(name));
-                }
-                catch (Exception e)
-                {
-                    ApplicationLog.WriteError(e);
-                }
-            }
+                TryLoad(name);
             foreach (var name in assemblyNames ?? PartAssemblyNames)
             {
-                Assembly assembly;
-                try
-                {
-                    assembly = Assembly.Load(new AssemblyName(name));
-                }
-                catch (Exception e)
-                {
-                    ApplicationLog.WriteError(e);
+                var assembly = TryLoad(name);
+                if (assembly == null)
                     continue;
-                }
                 foreach (var type in LoadableTypes(assembly).Where(t => t.IsPublic && t.GetCustomAttribute<PluginAttribute>() != null))
                 {
                     var context = new PluginContext
@@ -107,6 +91,19 @@ namespace HostStandIn
                         ApplicationLog.WriteError(e);
                     }
                 }
+            }
+        }
+
+        private static Assembly TryLoad(string name)
+        {
+            try
+            {
+                return Assembly.Load(new AssemblyName(name));
+            }
+            catch (Exception e)
+            {
+                ApplicationLog.WriteError(e);
+                return null;
             }
         }
 

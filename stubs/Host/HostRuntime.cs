@@ -153,7 +153,6 @@ namespace HostStandIn
         /// <summary>The host's password protection: the stand-in keeps passwords as they are.</summary>
         private class PlainPasswords : IPE
         {
-            public string Encrypt(string plain) => plain;
             public string Decrypt(string protectedText) => protectedText;
         }
 

@@ -90,7 +90,6 @@ namespace Finkit.ManicTime.Common.Servers.Repositories
     /// <summary>The host's password protection.</summary>
     public interface IPE
     {
-        string Encrypt(string plain);
         string Decrypt(string protectedText);
     }
 }
@@ -117,17 +116,13 @@ namespace Finkit.ManicTime.Shared.Json
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    /// <summary>Saves timelines to the host; the stand-in keeps them and answers each with a new timestamp.</summary>
+    /// <summary>Saves timelines to the host; the stand-in answers each with a new timestamp.</summary>
     public class TimelinesMessageClient
     {
         private long lastTimestamp;
 
-        public List<Timeline> SavedTimelines { get; } = new List<Timeline>();
-
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            lock (SavedTimelines)
-                SavedTimelines.Add(timeline);
             timeline.Timestamp = Interlocked.Increment(ref lastTimestamp);
             return Task.FromResult(timeline);
         }

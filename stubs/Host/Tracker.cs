@@ -152,11 +152,9 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
         {
             this.application = application;
             Document = document;
-            Option = option;
         }
 
         public DocumentInfo Document { get; }
-        public DocumentCacheOption Option { get; }
 
         public bool IsUpToDate()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -88,6 +89,35 @@ namespace Tests
                 Thread.Sleep(20);
             Assert.Equal(new[] { "work:False", "home:True" }, page.CalendarList.Select(c => $"{c.Name}:{c.IsChecked}"));
             Assert.False(page.AuthorizeCommand.CanExecute);
+
+            var changed = new List<string>();
+            page.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            page.ConnectionStatusVisible = true;
+            Assert.Contains("ConnectionStatusVisible", changed);
+        }
+
+        [Fact]
+        public void WizardPageOfAnEditedTimelineShowsTheErrorWhenTheCalendarsCannotBeListed()
+        {
+            var page = (AddGoogleCalendarTimelineViewModel)fixture.Host.Host.Timelines.WizardFactories[TypeName]();
+            page.State.EditedTimeline = Timeline("home");
+            var serverUrl = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_URL");
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", "http://127.0.0.1:1/calendar/v3/"); // nothing listens
+            try
+            {
+                page.OnViewLoaded(false);
+
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (page.Error == null && DateTime.UtcNow < deadline)
+                    Thread.Sleep(20);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", serverUrl);
+            }
+            Assert.NotNull(page.Error);
+            Assert.False(page.ConnectionSuccessful);
+            Assert.Null(page.CalendarList);
         }
     }
 }

@@ -49,8 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return;
                 }
                 connectionStatusVisible = value;
-                OnPropertyChanged("ShowCancelButton");
-                OnPropertyChanged("IsRefreshing");
+                OnPropertyChanged("ConnectionStatusVisible");
             }
         }
 
@@ -128,6 +127,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void OnAuthorize()
         {
+            error = null;
             try
             {
                 IsRefreshing = true;
@@ -156,7 +156,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             try
             {
-                await LoadCalendarListAsync();
+                if (this.gCredentials != null)
+                    await LoadCalendarListAsync();
             }
 
             catch (Exception e)
@@ -207,7 +208,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (!isNewTimeline)
             {
                 this.Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["Google.Calendar"] : State.EditedTimeline.DisplayName;
-                await LoadCalendarListAsync();
+                try
+                {
+                    await LoadCalendarListAsync();
+                }
+                catch (Exception e)
+                {
+                    Error = e;
+                }
             }
             AuthorizeCommand.CanExecute = isNewTimeline;
         }
@@ -245,10 +253,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             googleCalendarTimeline.DisplayName = string.IsNullOrEmpty(this.Title) ? Translation.Current["Google.Calendar"] : this.Title;
             googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5);
-            var calendarsToShow = this.CalendarList.Where(d => d.IsChecked).ToArray();
+            var calendarsToShow = (this.CalendarList ?? new GoogleCalendarListItem[0]).Where(d => d.IsChecked).ToArray();
             if (!calendarsToShow.Any())
             {
-                Error = new ArgumentException("Calendar.DontSelectCalendars.Message");
+                Error = new ArgumentException(Translation.Current["Calendar.DontSelectCalendars.Message"]);
                 ConnectionStatusVisible = true;
                 return false;
             }

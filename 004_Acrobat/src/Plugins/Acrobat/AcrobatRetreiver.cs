@@ -68,7 +68,7 @@ namespace Plugins.Acrobat
       catch (Exception ex)
       {
         ApplicationLog.WriteError(ex);
-        failed = true;
+        failed = acroApp == null;
       }
       finally
       {

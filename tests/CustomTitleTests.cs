@@ -2,10 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using OpenMcdf;
+using Plugins.CustomTitle;
 using Xunit;
 
 namespace Tests
@@ -60,6 +63,28 @@ namespace Tests
             while ((document = host.Doc("gedit", 8, "a.txt - gedit")) == null && watch.Elapsed < TimeSpan.FromSeconds(5))
                 Thread.Sleep(50);
             Assert.Equal("a.txt", document?.DocumentName);
+        }
+
+        [Fact]
+        public async Task DisposingWhileTheRulesFileChangesReturns()
+        {
+            var host = HostWithRules(NotepadRule);
+            Assert.NotNull(host.Doc("notepad", 7, "notes.txt - Notepad")); // starts the rules file watcher
+            var retriever = host.Host.Container.GetAllInstances<IDocumentRetreiver>().OfType<CustomTitleRetreiver>().Single();
+            var lookupLock = typeof(CustomTitleRetreiver).GetField("_initializeLock", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(retriever);
+
+            var disposed = Task.Run(() =>
+            {
+                lock (lookupLock) // as a window lookup holds it while the watcher reports the change
+                {
+                    File.AppendAllText(RulesFile(host.DataDir), Environment.NewLine);
+                    Thread.Sleep(1000);
+                    retriever.Dispose();
+                }
+            });
+
+            Assert.Same(disposed, await Task.WhenAny(disposed, Task.Delay(TimeSpan.FromSeconds(10))));
+            host.Dispose(); // not when deadlocked: it would wait for the same locks
         }
 
         [Fact]

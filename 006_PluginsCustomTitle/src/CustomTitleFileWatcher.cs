@@ -116,13 +116,11 @@ namespace Plugins.CustomTitle
         {
             object syncLock = _syncLock;
             bool lockTaken = false;
+            bool changed;
             try
             {
                 Monitor.Enter(syncLock, ref lockTaken);
-                if (_fileWatcher != null && string.Compare(eventArgs.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0)
-                {
-                    OnChanged();
-                }
+                changed = _fileWatcher != null && string.Compare(eventArgs.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0;
             }
             finally
             {
@@ -130,6 +128,11 @@ namespace Plugins.CustomTitle
                 {
                     Monitor.Exit(syncLock);
                 }
+            }
+            // raised outside the lock: a handler may wait for a lock held by one who is stopping this watcher
+            if (changed)
+            {
+                OnChanged();
             }
         }
 

@@ -44,7 +44,7 @@ public class Office365Authentication
 			IEnumerable<IAccount> accounts = await applicationBuilder.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
 			applicationBuilder.UserTokenCache.SetAfterAccess(WriteTokenCache);
 			AuthenticationResult global = await applicationBuilder.AcquireTokenSilent(new string[1] { "User.Read" }, accounts.FirstOrDefault()).ExecuteAsync();
-			credentials.SetGlobalCredentials(global, serializedTokenCache, string.Empty);
+			credentials.SetGlobalCredentials(global, serializedTokenCache, serializerFormat);
 		}
 		catch (MsalUiRequiredException)
 		{
@@ -53,6 +53,7 @@ public class Office365Authentication
 		catch (Exception ex)
 		{
 			ApplicationLog.WriteError(ex);
+			throw;
 		}
 	}
 

@@ -42,7 +42,7 @@ namespace OutlookStandIn
 
     public class Collection<T>
     {
-        private readonly List<T> items;
+        protected readonly List<T> items;
 
         public Collection(List<T> items)
         {
@@ -105,11 +105,8 @@ namespace OutlookStandIn
 
     public class Items : Collection<AppointmentItem>
     {
-        private readonly List<AppointmentItem> appointments;
-
         public Items(List<AppointmentItem> appointments) : base(appointments)
         {
-            this.appointments = appointments;
         }
 
         public bool IncludeRecurrences { get; set; }
@@ -118,7 +115,7 @@ namespace OutlookStandIn
         {
             if (property != "[Start]")
                 throw new COMException($"Sorting by {property} is not supported here.");
-            appointments.Sort((a, b) => a.Start.CompareTo(b.Start));
+            items.Sort((a, b) => a.Start.CompareTo(b.Start));
         }
 
         /// <summary>Keeps the appointments in the window of a filter "[Start] &lt; 'to' AND [End] &gt; 'from'".</summary>
@@ -129,7 +126,7 @@ namespace OutlookStandIn
                 throw new COMException($"The filter {filter} is not supported here.");
             var to = DateTime.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
             var from = DateTime.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
-            return new Items(appointments.Where(a => a.Start < to && a.End > from).ToList());
+            return new Items(items.Where(a => a.Start < to && a.End > from).ToList());
         }
     }
 

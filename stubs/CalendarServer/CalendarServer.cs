@@ -96,9 +96,10 @@ namespace CalendarServer
         {
             var path = request.Url.AbsolutePath;
             var authorization = request.Headers["Authorization"] ?? "";
+            var hasBearerToken = authorization.StartsWith("Bearer ") && authorization.Length > "Bearer ".Length;
             if (path.EndsWith("/me/calendarview", StringComparison.OrdinalIgnoreCase))
             {
-                return authorization.StartsWith("Bearer ") && authorization.Length > "Bearer ".Length
+                return hasBearerToken
                     ? (200, "application/json", GraphCalendarView(request))
                     : Unauthorized();
             }
@@ -110,7 +111,7 @@ namespace CalendarServer
             }
             if (path.Contains("/users/me/calendarList") || (path.Contains("/calendars/") && path.EndsWith("/events")))
             {
-                if (!authorization.StartsWith("Bearer ") || authorization.Length == "Bearer ".Length)
+                if (!hasBearerToken)
                     return Unauthorized();
                 var answer = GoogleCalendar(request, path);
                 return answer != null ? (200, "application/json", answer) : NotFound();

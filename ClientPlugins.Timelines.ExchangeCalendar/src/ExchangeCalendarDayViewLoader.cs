@@ -25,13 +25,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory,
             Office365Credentials credentials,
-                                             Office365CalendarService office365CalenderService,
-                                             IPE iIpe, GlobalAppSettings globalAppSettings)
+                                             Office365CalendarService office365CalendarService,
+                                             IPE ipe, GlobalAppSettings globalAppSettings)
         {
             m_timelineEntityFactory = timelineEntityFactory;
             m_credentials = credentials;
-            m_calendarService = office365CalenderService;
-            m_ipe = iIpe;
+            m_calendarService = office365CalendarService;
+            m_ipe = ipe;
             m_globalAppSettings = globalAppSettings;
         }
         private readonly ITimelineEntityFactory m_timelineEntityFactory;

@@ -18,25 +18,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             Func<Activity> getNewActivity,
             DateTime from,
             DateTime to,
-            Office365CalendarService office365CalenderService,
+            Office365CalendarService office365CalendarService,
             Func<string, string> decryptPassword,
             TimeSpan dayStartShift)
         {
-            if (timeline.Properties.TryGetValue("Password", out var obj) &&
-                timeline.Properties.TryGetValue("Username", out var obj2))
+            if (timeline.Properties.TryGetValue("Password", out var password) &&
+                timeline.Properties.TryGetValue("Username", out var username))
             {
-                var c = ExchangeCalendarService.GetCalendarItems((string)obj2, decryptPassword((string)obj), from, to);
-                return getArray(getNewActivity, getNewGroup, c.ToArray(), from, to, dayStartShift);
+                var calendarItems = ExchangeCalendarService.GetCalendarItems((string)username, decryptPassword((string)password), from, to);
+                return ToActivities(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
             }
 
             if (timeline.AccessToken == null)
                 throw new Exception(
                     "There's no saved settings for this Exchange Calendar timeline. Authenticate again to create new settings.");
-            var array = office365CalenderService.GetCalendarItems(from, to, timeline).Result;
-            return getArray(getNewActivity, getNewGroup, array, from, to, dayStartShift);
+            var office365CalendarItems = office365CalendarService.GetCalendarItems(from, to, timeline).Result;
+            return ToActivities(getNewActivity, getNewGroup, office365CalendarItems, from, to, dayStartShift);
         }
 
-        private static Activity[] getArray(
+        private static Activity[] ToActivities(
             Func<Activity> getActivity,
             Func<Group> getGroup,
             Office365CalendarItem[] calendarItems,
@@ -50,11 +50,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayKey = group.DisplayName;
             group.Color = ColorHelper.RgbValuesToColor(6, 133, 135);
             group.SourceId = "Exchange Calendar";
-            for (var i = 0;
-                 i < calendarItems.Length;
-                 i += 1)
+            foreach (var office365CalendarItem in calendarItems)
             {
-                var office365CalendarItem = calendarItems[i];
                 if (office365CalendarItem.isAllDay &&
                     from.GetShiftedTime(dayStartShift) != office365CalendarItem.start.dateTime)
                     continue;
@@ -92,7 +89,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             return result.ToArray();
         }
 
-        private static Activity[] getArray(
+        private static Activity[] ToActivities(
             Func<Activity> getActivity,
             Func<Group> getGroup,
             CalendarItemType[] calendarItems,
@@ -106,11 +103,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             group.DisplayKey = group.DisplayName;
             group.Color = ColorHelper.RgbValuesToColor(6, 133, 135);
             group.SourceId = "Exchange Calendar";
-            for (var i = 0;
-                 i < calendarItems.Length;
-                 i += 1)
+            foreach (var calendarItemType in calendarItems)
             {
-                var calendarItemType = calendarItems[i];
                 if (calendarItemType.IsAllDayEvent &&
                     from.GetShiftedTime(dayStartShift) != calendarItemType.Start.ToLocalTime())
                     continue;

@@ -26,7 +26,7 @@ public class Office365Authentication
 	{
 		IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create("YOUR_INTERACTIVE_CLIENT_ID").WithRedirectUri("https://login.microsoftonline.com/common/oauth2/nativeclient").Build();
 		publicClientApplication.UserTokenCache.SetAfterAccess(WriteTokenCache);
-		credentials.SetGlobalCredentials(await publicClientApplication.AcquireTokenInteractive(new string[1] { "User.Read" }).ExecuteAsync(), serializedTokenCache, "MsalV3");
+		credentials.SetGlobalCredentials(await publicClientApplication.AcquireTokenInteractive(new[] { "User.Read" }).ExecuteAsync(), serializedTokenCache, serializerFormat);
 	}
 
 	public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -39,12 +39,12 @@ public class Office365Authentication
 				await AuthenticateAsync().ConfigureAwait(continueOnCapturedContext: false);
 				return;
 			}
-			IPublicClientApplication applicationBuilder = PublicClientApplicationBuilder.Create("YOUR_SILENT_CLIENT_ID").WithRedirectUri("msauth.com.example://auth").Build();
-			applicationBuilder.UserTokenCache.SetBeforeAccess(ReadTokenCache);
-			IEnumerable<IAccount> accounts = await applicationBuilder.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
-			applicationBuilder.UserTokenCache.SetAfterAccess(WriteTokenCache);
-			AuthenticationResult global = await applicationBuilder.AcquireTokenSilent(new string[1] { "User.Read" }, accounts.FirstOrDefault()).ExecuteAsync();
-			credentials.SetGlobalCredentials(global, serializedTokenCache, serializerFormat);
+			IPublicClientApplication application = PublicClientApplicationBuilder.Create("YOUR_SILENT_CLIENT_ID").WithRedirectUri("msauth.com.example://auth").Build();
+			application.UserTokenCache.SetBeforeAccess(ReadTokenCache);
+			IEnumerable<IAccount> accounts = await application.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
+			application.UserTokenCache.SetAfterAccess(WriteTokenCache);
+			AuthenticationResult authenticationResult = await application.AcquireTokenSilent(new[] { "User.Read" }, accounts.FirstOrDefault()).ExecuteAsync();
+			credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, serializerFormat);
 		}
 		catch (MsalUiRequiredException)
 		{

@@ -49,7 +49,7 @@ public class Office365Credentials
 			ValidUntilUtc = DateTimeOffset.MinValue;
 		}
 		AccessToken = timeline.AccessToken;
-		SerializedTokenCache = timeline.SerializedTokenCache.Select((int a) => (byte)a).ToArray();
+		SerializedTokenCache = timeline.SerializedTokenCache.Select(a => (byte)a).ToArray();
 		SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
 	}
 }

@@ -22,8 +22,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Authentication _office365Authentication;
     private readonly Office365Credentials _office365Credentials;
-    private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _iIpe;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _ipe;
     private readonly GlobalAppSettings _globalAppSettings;
 
     private bool _isReloaded;
@@ -109,15 +109,15 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
         Office365Authentication authentication,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings) {
         _timelineFactory = timelineFactory;
         _timelineEntityFactory = timelineEntityFactory;
         _office365Credentials = credentials;
         _office365Authentication = authentication;
-        _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _ipe = ipe;
         _globalAppSettings = globalAppSettings;
 
         Name = Translation.Current["Exchange_Calendar_Timeline"];
@@ -154,7 +154,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         ConnectionStatusVisible = false;
         try {
             await _office365Authentication.RefreshTokenSilentlyAsync(!_isReloaded).ConfigureAwait(false);
-            await _office365CalenderService.GetCalendarItems(
+            await _office365CalendarService.GetCalendarItems(
                 Clock.Now().Date,
                 Clock.Now().Date,
                 null);
@@ -206,7 +206,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Exchange_Calendar_Timeline"] : Title;
         timeline.UpdateInterval = TimeSpan.FromSeconds(int.Parse(UpdateInterval));
         timeline.Color = GetTimelineColor();
-        _office365CalenderService.CopyCredentialsTo(timeline);
+        _office365CalendarService.CopyCredentialsTo(timeline);
 
         if (State.EditedTimeline == null)
             State.AddTimeline(timeline);

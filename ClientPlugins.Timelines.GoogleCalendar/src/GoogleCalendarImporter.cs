@@ -47,7 +47,7 @@ public class GoogleCalendarImporter
 					}
 					return true;
 				})
-					.Select((CalendarEvent calendarEvent) =>
+					.Select(calendarEvent =>
 					{
 						var activity = createActivity();
 						activity.SourceId = calendarEvent.Id;
@@ -56,13 +56,13 @@ public class GoogleCalendarImporter
 						activity.AdditionalData = calendarEvent.Description;
 						if (!calendarEvent.IsAllDay)
 						{
-							activity.StartTime = (DateTimeOffset)((from > calendarEvent.StartTime) ? from : calendarEvent.StartTime);
-							activity.EndTime = (DateTimeOffset)((to < calendarEvent.EndTime) ? to : calendarEvent.EndTime);
+							activity.StartTime = from > calendarEvent.StartTime ? from : calendarEvent.StartTime;
+							activity.EndTime = to < calendarEvent.EndTime ? to : calendarEvent.EndTime;
 						}
 						else
 						{
-							activity.StartTime = (DateTimeOffset)from;
-							activity.EndTime = (DateTimeOffset)to;
+							activity.StartTime = from;
+							activity.EndTime = to;
 						}
 						activity.IsActive = false;
 						return activity;

@@ -32,11 +32,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             serviceRegistry.RegisterInstance<GoogleCalendarImporter>();
             GoogleCalendarDayViewLoader dayViewLoader = objectBuilder.Build<GoogleCalendarDayViewLoader>();
 
-            TimelineType timelineType = new TimelineType(pluginContext.Spec, GoogleCalendarLoaderPlugin.SourceTypeName, () => translator.GetTranslation(GoogleCalendarLoaderPlugin.NameTranslationKey)).WithAllowMultipleInstances(false);
+            TimelineType timelineType = new TimelineType(pluginContext.Spec, SourceTypeName, () => translator.GetTranslation(NameTranslationKey)).WithAllowMultipleInstances(false);
             timelineTypeRegistry.RegisterTimeline(timelineType);
 
             timelineTypeRegistry.RegisterTimelineFactory<GoogleCalendarTimeline>(
-                GoogleCalendarLoaderPlugin.TimelineTypeName,
+                TimelineTypeName,
                 () => new GoogleCalendarTimeline(
                     timelineType,
                     "user01",
@@ -44,13 +44,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     tl => tl.TimelineType.GetDefaultDisplayName()));
 
             timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(
-                GoogleCalendarLoaderPlugin.TimelineTypeName,
+                TimelineTypeName,
                 () => new SingleGroupActivity());
 
-            sourceTypeRegistry.RegisterDayViewLoader(GoogleCalendarLoaderPlugin.SourceTypeName, dayViewLoader);
-            sourceTypeRegistry.RegisterActivityFetcher(GoogleCalendarLoaderPlugin.SourceTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
-            sourceTypeRegistry.RegisterSourceType(new SourceType(GoogleCalendarLoaderPlugin.SourceTypeName, () => translator.GetTranslation(GoogleCalendarLoaderPlugin.NameTranslationKey), DataTables.GetInt32(4)).WithHelpTopic(WebTopics.HelpAddGoogleTimeline).WithIcon32Path("pack://application:,,,/ClientPlugins.Timelines.GoogleCalendar;component/Resources/google-material.png").WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Name")));
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(GoogleCalendarLoaderPlugin.SourceTypeName, () => serviceLocator.GetInstance<ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>());
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, dayViewLoader);
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(NameTranslationKey), DataTables.GetInt32(4)).WithHelpTopic(WebTopics.HelpAddGoogleTimeline).WithIcon32Path("pack://application:,,,/ClientPlugins.Timelines.GoogleCalendar;component/Resources/google-material.png").WithGetDescription(() => translator.GetTranslation(NameTranslationKey)));
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, () => serviceLocator.GetInstance<Wizard.AddGoogleCalendarTimelineViewModel>());
         }
     }
 }

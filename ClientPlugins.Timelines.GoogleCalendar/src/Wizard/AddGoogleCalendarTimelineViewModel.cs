@@ -133,8 +133,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 IsRefreshing = true;
                 calendarCancellationTokenSource = new CancellationTokenSource();
                 ShowCancelButton = true;
-                var task = GetCredential(calendarCancellationTokenSource.Token);
-                await task;
+                await GetCredential(calendarCancellationTokenSource.Token);
             }
 
             catch (OperationCanceledException)

@@ -9,8 +9,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
     {
         public List<OutlookCalendar> OutlookCalendars
         {
-            get => GetPropertyValueOrDefault<List<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar>>("OutlookCalendars")
-                   ?? (OutlookCalendars = new List<ClientPlugins.Timelines.OutlookCalendar.OutlookCalendar>());
+            get => GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars")
+                   ?? (OutlookCalendars = new List<OutlookCalendar>());
             set => Properties["OutlookCalendars"] = value;
         }
 

@@ -193,12 +193,12 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 		return false;
 	}));
 
-	private int GetBackgroundColorOfExistingOutlookCalendar(string orginalId)
+	private int GetBackgroundColorOfExistingOutlookCalendar(string originalId)
 	{
 		if (this.State.EditedTimeline != null)
 		{
 			var connectedCalendar = ((OutlookCalendarTimeline)this.State.EditedTimeline).OutlookCalendars
-				.SingleOrDefault(a => a.OutlookCalendarId == orginalId);
+				.SingleOrDefault(a => a.OutlookCalendarId == originalId);
 
 			if (connectedCalendar != null)
 			{
@@ -248,8 +248,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 			
 			OutlookCalendarImporter.GetEvents(selectedCalendars, this.UseCategories,
 				() => this.timelineEntityFactory.Create<Group>(timeline),
-				() => this.timelineEntityFactory.Create<Activity>(timeline), Now.Invoke().Date,
-				Now.Invoke().AddDays(0).Date, this.globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan());
+				() => this.timelineEntityFactory.Create<Activity>(timeline), Now().Date,
+				Now().Date, this.globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan());
 
 			if (this.State.EditedTimeline == null)
 			{

@@ -1,14 +1,12 @@
 using Finkit.ManicTime.Shared.Logging;
 using System;
 using System.IO;
-using System.Threading;
 
 namespace Plugins.CustomTitle
 {
     public class CustomTitleFileWatcher
     {
         private readonly object _syncLock;
-        private EventHandler _onChanged;
         private FileSystemWatcher _fileWatcher;
         private FileSystemWatcher _directoryWatcher;
         private readonly string _filePath;
@@ -16,39 +14,16 @@ namespace Plugins.CustomTitle
         private readonly string _directoryPath;
         private readonly string _parentDirectoryPath;
 
-        public event EventHandler Changed
-        {
-            add
-            {
-                EventHandler comparand;
-                EventHandler eventHandler = _onChanged;
-                do
-                {
-                    comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange(ref _onChanged, comparand + value, eventHandler);
-                } while (eventHandler != comparand);
-            }
-            remove
-            {
-                EventHandler comparand;
-                EventHandler eventHandler = _onChanged;
-                do
-                {
-                    comparand = eventHandler;
-                    eventHandler = Interlocked.CompareExchange(ref _onChanged, comparand - value, eventHandler);
-                } while (eventHandler != comparand);
-            }
-        }
+        public event EventHandler Changed;
 
         public CustomTitleFileWatcher(string path)
         {
             _syncLock = new object();
-            _onChanged = delegate { };
+            Changed = delegate { };
             _filePath = path;
             _fileName = Path.GetFileName(path);
             _directoryPath = Path.GetDirectoryName(path);
             _parentDirectoryPath = Path.GetDirectoryName(_directoryPath);
-            return;
         }
 
         public void Start()
@@ -79,11 +54,8 @@ namespace Plugins.CustomTitle
 
         public void Stop()
         {
-            object syncLock = _syncLock;
-            bool lockTaken = false;
-            try
+            lock (_syncLock)
             {
-                Monitor.Enter(syncLock, ref lockTaken);
                 if (_fileWatcher != null)
                 {
                     _fileWatcher.EnableRaisingEvents = false;
@@ -103,31 +75,14 @@ namespace Plugins.CustomTitle
                 _directoryWatcher.Dispose();
                 _directoryWatcher = null;
             }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(syncLock);
-                }
-            }
         }
 
         private void OnChanged(object source, FileSystemEventArgs eventArgs)
         {
-            object syncLock = _syncLock;
-            bool lockTaken = false;
             bool changed;
-            try
+            lock (_syncLock)
             {
-                Monitor.Enter(syncLock, ref lockTaken);
                 changed = _fileWatcher != null && string.Compare(eventArgs.FullPath, _filePath, StringComparison.OrdinalIgnoreCase) == 0;
-            }
-            finally
-            {
-                if (lockTaken)
-                {
-                    Monitor.Exit(syncLock);
-                }
             }
             // raised outside the lock: a handler may wait for a lock held by one who is stopping this watcher
             if (changed)
@@ -146,8 +101,7 @@ namespace Plugins.CustomTitle
 
         private void OnChanged()
         {
-            _onChanged.Invoke(this, EventArgs.Empty);
-            return;
+            Changed.Invoke(this, EventArgs.Empty);
         }
     }
 }

@@ -179,10 +179,9 @@ namespace Plugins.CustomTitle
         {
             int transformationDone = 0;
             result = Regex.Replace(input, pattern,
-                (Match m) =>
+                m =>
                 {
-                    int r = transformationDone;
-                    transformationDone = ++r;
+                    transformationDone++;
                     return m.Result(transformPattern);
                 });
             return transformationDone > 0;
@@ -270,16 +269,13 @@ namespace Plugins.CustomTitle
         [CanBeNull]
         internal static string GetRulePart([NotNull] [ItemCanBeNull] string[] strValues, int index)
         {
-            int length = strValues.Length;
-            if (length <= index)
+            if (strValues.Length <= index)
             {
                 return null;
             }
 
-            string item = strValues[index];
-
-            string strValue = item?.Trim();
-            if (strValue == null || string.IsNullOrEmpty(strValue))
+            string strValue = strValues[index]?.Trim();
+            if (string.IsNullOrEmpty(strValue))
             {
                 return null;
             }

@@ -7,12 +7,12 @@ namespace Plugins.CustomTitle
     public class RecentFileCache
     {
         [CanBeNull]
-        CachedDocument? _Id;
+        CachedDocument? _cachedDocument;
         public int _retryCount;
 
         public void Cache(ApplicationInfo applicationInfo, DocumentInfo documentInfo)
         {
-            _Id = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.CacheWindowHandle);
+            _cachedDocument = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.CacheWindowHandle);
         }
         /// <summary>
         /// If the cached document is outdated or applicationInfo.WindowHandle changed, return null
@@ -20,14 +20,13 @@ namespace Plugins.CustomTitle
         [CanBeNull]
         public DocumentInfo? GetOrClearFromCache(ApplicationInfo applicationInfo)
         {
-            var id = _Id;
-            if (id == null)
+            if (_cachedDocument == null)
                 return null;
 
-            if (_Id.IsCurrentFor(applicationInfo))
-                return _Id.Document;
+            if (_cachedDocument.IsCurrentFor(applicationInfo))
+                return _cachedDocument.Document;
 
-            _Id = null;
+            _cachedDocument = null;
             _retryCount = 0;
             return null;
 
@@ -36,7 +35,7 @@ namespace Plugins.CustomTitle
         {
             if (incrementCounter)
             {
-                _Id = null;
+                _cachedDocument = null;
                 _retryCount++;
             }
             

@@ -43,7 +43,7 @@ namespace Plugins.Acrobat
       object jsObject = null;
       try
       {
-        acroApp = Activator.CreateInstance(Type.GetTypeFromProgID((Strings.GetString(27679))));
+        acroApp = Activator.CreateInstance(Type.GetTypeFromProgID(Strings.GetString(27679)));
         avDoc = InvokeMember(acroApp, Strings.GetString(27768), System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod);
         pdfDoc = InvokeMember(avDoc, Strings.GetString(27761), System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod);
         jsObject = InvokeMember(pdfDoc, Strings.GetString(27757), System.Reflection.BindingFlags.GetProperty | System.Reflection.BindingFlags.InvokeMethod);

@@ -60,7 +60,7 @@ public partial class DocumentSocketServer
     {
         if (message.DocumentType is null)
         {
-            return ResolverDocument(message);
+            return ResolveUrlDocument(message);
         }
 
         var documentType = message.DocumentType;
@@ -81,12 +81,11 @@ public partial class DocumentSocketServer
         };
     }
 
-    private static DocumentInfo? ResolverDocument(BrowserMessage message)
+    private static DocumentInfo? ResolveUrlDocument(BrowserMessage message)
     {
-        var updated = message;
-        updated.DocumentType = DocumentExtension.FF_EXTENSION;
-        updated.Document = message.Url!;
-        return ParseMessage(updated);
+        message.DocumentType = DocumentExtension.FF_EXTENSION;
+        message.Document = message.Url!;
+        return ParseMessage(message);
     }
 
     private static string? ParseDocument(string document, string type)
